@@ -398,7 +398,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // to fetch leaves the status bar alone; the final result is still applied below.
         var progress = new Progress<UpdateProgress>(p =>
         {
-            if (!quiet || p.State is UpdateState.Downloading or UpdateState.Applying)
+            if (!quiet || p.State is UpdateState.Downloading or UpdateState.ApplyingUpdates)
             {
                 ApplyProgress(p);
             }

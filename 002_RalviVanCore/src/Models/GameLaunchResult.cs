@@ -3,4 +3,4 @@
  */
 namespace RalviVan.Core.Models;
 
-public sealed record GameLaunchResult(bool Success, string Message, string ExecutablePath);
+public sealed record GameLaunchResult(bool Success, string Message, string? ExecutablePath = null);
