@@ -33,9 +33,8 @@ public partial class App : Application
         var game = new GameLaunchService(logger);
         var updates = new ClientUpdateService(game, new ManifestService(logger), new ClientUpdater(logger),
             new SelfUpdater(logger, targetPath: SelfUpdater.DefaultTarget()), layout, logger);
-        MainViewModel? viewModel = null;
-        var news = new NewsService(() => viewModel?.Settings ?? settings, logger);
-        viewModel = _viewModel = new MainViewModel(settings, game, updates, news, logger,
+        var news = new NewsService(() => _viewModel?.Settings ?? settings, logger);
+        var viewModel = _viewModel = new MainViewModel(settings, game, updates, news, logger,
             editSettings: current => EditSettingsAsync(current, settingsService),
             onGameStarted: _ => Shutdown(),
             installer: new InstallerService(logger),
