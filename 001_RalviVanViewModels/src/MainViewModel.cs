@@ -68,7 +68,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     private CancellationTokenSource? _transfer;
     /// <summary>
     /// Set just before _transfer is cancelled, so the resulting OperationCanceledException is
-    /// handled as a pause rather than as an error; it is cleared once handled.
+    /// handled as a pause rather than as an error; it is cleared when the transfer ends.
     /// </summary>
     private bool _pauseRequested;
     private bool _paused;
@@ -404,6 +404,12 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             }
         });
 
+        // A check that applies resumes a paused download, so the client no longer counts as paused.
+        if (apply ?? _settings.AutoUpdate)
+        {
+            IsPaused = false;
+        }
+
         // The linked source lets either a shutdown or a pause cancel this transfer.
         var transfer = CancellationTokenSource.CreateLinkedTokenSource(_token);
         _transfer = transfer;
@@ -449,8 +455,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            // _transfer is cleared so a later pause request finds nothing to cancel.
+            // _transfer is cleared so a later pause request finds nothing to cancel, and a pause
+            // requested too late to cancel this transfer does not carry over to the next one.
             _transfer = null;
+            _pauseRequested = false;
             transfer.Dispose();
         }
     }

@@ -90,14 +90,15 @@ public sealed class FirstServicesTests : IDisposable
         Assert.Contains("disco", text);
     }
 
-    private async Task<(bool Updated, string NewExe)> SelfUpdate(string served, string expected)
+    private async Task<(bool Updated, string NewExe)> SelfUpdate(string served, string expected, string version = "1.0.1")
     {
         var handler = new TestHandler(_ => TestHandler.Text(served));
-        var updater = new SelfUpdater(http: handler.Client(), dataDirectory: _dir.Path,
+        await using var logger = new LoggingService(_dir.Path);
+        var updater = new SelfUpdater(logger, http: handler.Client(), dataDirectory: _dir.Path,
             targetPath: Path.Combine(_dir.Path, "RalviVan.exe"), currentVersion: new Version(1, 0, 0), startProcess: false);
         var manifest = new ClientManifest
         {
-            Launcher = new ManifestLauncher { Version = "1.0.1", Url = "launcher/RalviVan.exe", Sha256 = Hash.Of(expected), Size = 3 }
+            Launcher = new ManifestLauncher { Version = version, Url = "launcher/RalviVan.exe", Sha256 = Hash.Of(expected), Size = 3 }
         };
         var updated = await updater.TryUpdateAsync(manifest, "http://update.test", null);
         return (updated, Path.Combine(_dir.Path, "update", "RalviVan.new.exe"));
@@ -111,6 +112,8 @@ public sealed class FirstServicesTests : IDisposable
         Assert.True(updated);
         Assert.Equal("new", File.ReadAllText(newExe));
         Assert.Contains(Path.Combine(_dir.Path, "RalviVan.exe"), File.ReadAllText(Path.Combine(_dir.Path, "update", "apply-update.cmd")));
+        // A newer version with only major and minor parts stages the same way.
+        Assert.True((await SelfUpdate("new", "new", "1.1")).Updated);
     }
 
     [Fact]

@@ -101,7 +101,7 @@ public sealed class SelfUpdater(
             var url = LauncherConfig.Combine(server, info.Url);
 
             _logger?.Info(
-                $"Nova versão do launcher: {latest.ToString(3)}. Baixando…");
+                $"Nova versão do launcher: {latest.ToString(latest.Build < 0 ? 2 : 3)}. Baixando…");
             // The first report carries only the expected size; percentages follow once bytes
             // arrive.
             progress?.Report(new UpdateProgress
