@@ -5,7 +5,6 @@
  * servers with duplicates removed. If the config resource is missing or is malformed JSON, the
  * result is a record with its default paths and no servers instead of an exception.
  */
-using System.Net.Http;
 using System.Reflection;
 using System.Text.Json;
 using RalviVan.Core.Models;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using RalviVan.Core.Models;
 
 namespace RalviVan.Core.Services;

@@ -63,7 +63,7 @@ public sealed class UpdateService(IGameLaunchService gameLaunchService,
             }
             else
             {
-                _logger?.Warning("L2.exe não foi encontrado. Selecione a pasta correta do jogo.", null);
+                _logger?.Warning("L2.exe não foi encontrado. Selecione a pasta correta do jogo.");
             }
         }
         catch (Exception ex) when (ex is ArgumentException

@@ -482,7 +482,6 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             _pauseRequested = true;
             Status = "PAUSANDO…";
             _transfer?.Cancel();
-            await Task.CompletedTask;
         }
     }
 
